@@ -1,0 +1,16 @@
+using System.Text.RegularExpressions;
+
+namespace ReviewBench.Core;
+
+public static partial class CinebenchParser
+{
+    [GeneratedRegex(@"(?:^|\s)CB\s+(?<score>\d+(?:[.,]\d+)?)", RegexOptions.Multiline)]
+    private static partial Regex ScoreLine();
+
+    /// <summary>Takes the last CB score in the output. Returns null if absent.</summary>
+    public static double? Parse(string output)
+    {
+        var matches = ScoreLine().Matches(output);
+        return matches.Count == 0 ? null : Number.Parse(matches[^1].Groups["score"].Value);
+    }
+}

@@ -1,0 +1,3 @@
+namespace ReviewBench.Core;
+
+public readonly record struct CompressDecompress(double CompressionGips, double DecompressionGips);
