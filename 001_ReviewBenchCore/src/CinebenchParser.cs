@@ -4,8 +4,8 @@ namespace ReviewBench.Core;
 
 public static partial class CinebenchParser
 {
-    [GeneratedRegex(@"(?:^|\s)CB\s+(?<score>\d+(?:[.,]\d+)?)", RegexOptions.Multiline)]
-    private static partial Regex ScoreLine();
+    private static readonly Regex ScoreLineRegex = new(@"(?:^|\s)CB\s+(?<score>\d+(?:[.,]\d+)?)", RegexOptions.Multiline);
+    private static Regex ScoreLine() => ScoreLineRegex;
 
     /// <summary>Takes the last CB score in the output. Returns null if absent.</summary>
     public static double? Parse(string output)

@@ -20,15 +20,15 @@ public static partial class GeekbenchParser
       + "})()";
 
     /// CLI stdout: "Single-Core Score   3849"
-    [GeneratedRegex(@"Single-Core\s+Score\s*[:\t ]\s*(?<v>\d+)", RegexOptions.IgnoreCase)]
-    private static partial Regex StdoutSingle();
+    private static readonly Regex StdoutSingleRegex = new(@"Single-Core\s+Score\s*[:\t ]\s*(?<v>\d+)", RegexOptions.IgnoreCase);
+    private static Regex StdoutSingle() => StdoutSingleRegex;
 
-    [GeneratedRegex(@"Multi-Core\s+Score\s*[:\t ]\s*(?<v>\d+)", RegexOptions.IgnoreCase)]
-    private static partial Regex StdoutMulti();
+    private static readonly Regex StdoutMultiRegex = new(@"Multi-Core\s+Score\s*[:\t ]\s*(?<v>\d+)", RegexOptions.IgnoreCase);
+    private static Regex StdoutMulti() => StdoutMultiRegex;
 
     /// CLI stdout: "https://browser.geekbench.com/v6/cpu/21212278"
-    [GeneratedRegex(@"https://browser\.geekbench\.com/v\d+/cpu/\d+")]
-    private static partial Regex ResultUrl();
+    private static readonly Regex ResultUrlRegex = new(@"https://browser\.geekbench\.com/v\d+/cpu/\d+");
+    private static Regex ResultUrl() => ResultUrlRegex;
 
     /// Last shareable-result URL in the output, or null.
     public static string? FindResultUrl(string output)
@@ -38,8 +38,8 @@ public static partial class GeekbenchParser
     }
 
     /// Result page HTML: <div class='score'>3849</div>\n<div class='note'>Single-Core Score</div>
-    [GeneratedRegex(@"<div\s+class\s*=\s*['""]score['""]\s*>\s*(?<v>\d+)\s*</div>\s*<div\s+class\s*=\s*['""]note['""]\s*>\s*(?<kind>Single|Multi)-Core\s+Score", RegexOptions.IgnoreCase)]
-    private static partial Regex HtmlScore();
+    private static readonly Regex HtmlScoreRegex = new(@"<div\s+class\s*=\s*['""]score['""]\s*>\s*(?<v>\d+)\s*</div>\s*<div\s+class\s*=\s*['""]note['""]\s*>\s*(?<kind>Single|Multi)-Core\s+Score", RegexOptions.IgnoreCase);
+    private static Regex HtmlScore() => HtmlScoreRegex;
 
     public static SingleMulti? ParseStdout(string output)
     {

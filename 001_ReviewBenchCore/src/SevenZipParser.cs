@@ -7,11 +7,11 @@ public static partial class SevenZipParser
 {
     // Avr line looks like: "Avr:     218 |   189 ... |..." — MIPS pairs, e.g. "12181|14897".
 
-    [GeneratedRegex(@"^\s*Avr:(?<c>[^|\r\n]*)\|(?<d>[^\r\n]*)\r?$", RegexOptions.Multiline)]
-    private static partial Regex AvrLine();
+    private static readonly Regex AvrLineRegex = new(@"^\s*Avr:(?<c>[^|\r\n]*)\|(?<d>[^\r\n]*)\r?$", RegexOptions.Multiline);
+    private static Regex AvrLine() => AvrLineRegex;
 
-    [GeneratedRegex(@"\d+")]
-    private static partial Regex Integer();
+    private static readonly Regex IntegerRegex = new(@"\d+");
+    private static Regex Integer() => IntegerRegex;
 
     /// Takes the last Avr line in the output. Throughputs converted from MIPS to GIPS.
     public static CompressDecompress? Parse(string output)

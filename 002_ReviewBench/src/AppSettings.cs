@@ -29,8 +29,8 @@ public sealed class AppSettings
     {
         [Utility.Cpdt] = new() { Runs = 3 },
         [Utility.PowerDraw] = new() { Runs = 1 },
-        [Utility.CinebenchSingle] = new() { Runs = 3 },
-        [Utility.CinebenchMulti] = new() { Runs = 3 },
+        [Utility.Cinebench2024] = new() { Runs = 3 },
+        [Utility.Cinebench2026] = new() { Runs = 3 },
         [Utility.Geekbench6] = new() { Runs = 3 },
         [Utility.Geekbench7] = new() { Runs = 3 },
         [Utility.SevenZip] = new() { Runs = 3 },
@@ -38,7 +38,7 @@ public sealed class AppSettings
 
     public string DeviceName { get; set; } = "";
 
-    public string ResultsRoot { get; set; } = "";                         // empty = default
+    public string ResultsRoot { get; set; } = "";                         // empty = Documents\Review Bench
 
     public bool CheckForUpdates { get; set; } = true;
     public string UpdateFeedUrl { get; set; } = "https://updates.example/latest.json";
@@ -52,7 +52,7 @@ public sealed class AppSettings
     public List<string> ServicesToStop { get; set; } = ["SysMain", "MapsBroker", "WSearch"];
     public bool CloseBackgroundApps { get; set; }
     public List<string> AppsToClose { get; set; } = ["OneDrive", "Teams", "msedgewebview2"];
-    public string BenchPowerMode { get; set; } = "High performance";
+    public string BenchPowerMode { get; set; } = "BestPerformance";
     public bool RequireAcPower { get; set; }
     public int CooldownSeconds { get; set; } = 30;        // idle gap between benchmarks
     public int IdleThresholdPercent { get; set; } = 6;    // CPU below this counts as idle
@@ -75,7 +75,7 @@ public sealed class AppSettings
     public string SevenZipArgs { get; set; } = "b -md24";
 
     // Battery test
-    public string BatteryWorkload { get; set; } = "static";      // "static", "pages" or "video"
+    public string BatteryWorkload { get; set; } = "web";         // "web", "video" or "idle"
     public int BatteryPageSeconds { get; set; } = 20;
     public string? BatteryVideoPath { get; set; }
     public bool BatterySetBrightness { get; set; }               // false = leave the brightness alone
@@ -133,6 +133,9 @@ public sealed class AppSettings
         if (string.IsNullOrWhiteSpace(UpdateFeedUrl) ||
             UpdateFeedUrl == "https://legacy-feed.example/releases/latest.json")
             UpdateFeedUrl = "https://updates.example/latest.json";
+        // A blank results folder means the default one under Documents.
+        if (string.IsNullOrWhiteSpace(ResultsRoot))
+            ResultsRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Review Bench");
         return this;
     }
 

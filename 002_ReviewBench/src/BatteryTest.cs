@@ -113,7 +113,7 @@ public sealed class BatteryTest(AppSettings settings, Func<string, Task<bool>> c
             Log.Info($"Battery test started at {start.Percent:F1}% with the {settings.BatteryWorkload} workload");
 
             var logPath = Path.Combine(ResultsDir, LogFileName);
-            await using var log = new FileStream(logPath, FileMode.Create, FileAccess.Write,
+            using var log = new FileStream(logPath, FileMode.Create, FileAccess.Write,
                 FileShare.Read, 4096, FileOptions.WriteThrough);
             void Write(string line)
             {

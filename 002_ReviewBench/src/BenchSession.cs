@@ -208,7 +208,7 @@ public sealed class BenchSession(
             // Waiting on the operator (a moved window, a sign-in, the remote) is not part of how
             // long this run takes, and the estimate shown next to the bar has to ignore it.
             var elapsed = DateTime.UtcNow - started - ctx.OperatorWait;
-            Progress?.Invoke((done + Math.Clamp(elapsed / expected, 0, 0.95)) / total);
+            Progress?.Invoke((done + Math.Clamp(elapsed.TotalSeconds / expected.TotalSeconds, 0, 0.95)) / total);
             var left = expected - elapsed;
             var estimate = left > TimeSpan.FromSeconds(30) ? $", about {Math.Ceiling(left.TotalMinutes):0} min left"
                 : left > TimeSpan.Zero ? ", almost done" : ", taking longer than last time";

@@ -487,13 +487,13 @@ public sealed class MainForm : Form
     }
 
     Task<bool> ConfirmAsync(string message) => Task.FromResult(
-        Invoke(() => MessageBox.Show(this, message, Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Information) == DialogResult.OK));
+        (bool)Invoke(() => MessageBox.Show(this, message, Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Information) == DialogResult.OK));
 
     Task<double[]> AskManualAsync(string benchmark, string[] metrics, string logPath, string? link) =>
-        Task.FromResult<double[]>(Invoke(() => ManualEntryForm.Ask(this, benchmark, metrics, logPath, link)));
+        Task.FromResult<double[]>((double[])Invoke(() => ManualEntryForm.Ask(this, benchmark, metrics, logPath, link)));
 
     Task<SingleMulti?> ReadResultPageAsync(string url, CancellationToken ct) =>
-        Invoke(() => ResultPageReader.ReadGeekbenchAsync(url, ct));
+        (Task<SingleMulti?>)Invoke(() => ResultPageReader.ReadGeekbenchAsync(url, ct));
 
     void Collect()
     {
@@ -591,7 +591,7 @@ public sealed class MainForm : Form
     static TextBox ListField(List<string> values, Action<List<string>> set)
     {
         var t = new TextBox { Multiline = true, Width = 420, Height = 70, ScrollBars = ScrollBars.Vertical, Text = string.Join(", ", values) };
-        t.TextChanged += (_, _) => set(t.Text.Split(new[] { ',', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList());
+        t.TextChanged += (_, _) => set(t.Text.Split(new[] { ',', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToList());
         return t;
     }
 }

@@ -75,8 +75,8 @@ public static class Updater
         using (var response = await http.GetAsync(file.Url, HttpCompletionOption.ResponseHeadersRead, ct))
         {
             response.EnsureSuccessStatusCode();
-            await using var src = await response.Content.ReadAsStreamAsync(ct);
-            await using var dst = File.Create(download);
+            using var src = await response.Content.ReadAsStreamAsync(ct);
+            using var dst = File.Create(download);
 
             var buffer = new byte[1 << 20];
             long done = 0;

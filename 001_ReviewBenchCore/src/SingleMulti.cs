@@ -1,0 +1,3 @@
+namespace ReviewBench.Core;
+
+public readonly record struct SingleMulti(double SingleCore, double MultiCore);
