@@ -82,6 +82,8 @@ public sealed class MainForm : Form
         split.Panel1.Controls.Add(tabs);
         var logGroup = new GroupBox { Text = "Log", Dock = DockStyle.Fill };
         logGroup.Controls.Add(_log);
+        // Mono lays a docked multiline TextBox in a GroupBox out one line high until the group lays out again.
+        Shown += (_, _) => logGroup.PerformLayout();
 
         var resultsGroup = new GroupBox { Text = "Results", Dock = DockStyle.Fill };
         _results.Columns.Add("Benchmark", 150);

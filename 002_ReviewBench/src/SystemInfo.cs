@@ -52,7 +52,7 @@ public static class SystemInfo
 
         info["Architecture"] = PackageManager.Arch;
 
-        var power = System.Windows.Forms.SystemInformation.PowerStatus;
+        var power = SystemInformation.PowerStatus;
         // Any line status other than Online, Unknown included, is reported as Battery;
         // BatteryLifePercent is a 0–1 fraction, so 0.87 shows as 87%.
         info["Power source"] = power.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Online ? "AC" : "Battery";
