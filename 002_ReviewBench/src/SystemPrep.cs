@@ -230,8 +230,7 @@ public sealed class SystemPrep : IDisposable
     private static string NameOf(Guid overlay) =>
         Overlays.FirstOrDefault(o => o.Value == overlay).Key ?? overlay.ToString();
 
-    private static bool OnAc() =>
-        System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Online;
+    private static bool OnAc() => SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Online;
 
     private void StopService(string name)
     {
