@@ -81,10 +81,12 @@ public sealed class BenchSession(
             var reason = benchmark.CannotRunReason(Settings);
             if (reason is not null) { Log.Warn($"{benchmark.DisplayName} skipped: {reason}"); enabled.Remove(benchmark); }
         }
-        if (enabled.Count == 0) { Log.Warn("Nothing to run."); return; }
+        if (enabled.Count == 0) { Log.Warn("Nothing to run."); Log.CloseFile(); return; }
 
-        var ready = await InstallAsync(enabled, ct);
-        if (ready.Count == 0) { Log.Error("No benchmarks could be installed."); return; }
+        List<Benchmark> ready;
+        try { ready = await InstallAsync(enabled, ct); }
+        catch (OperationCanceledException) { Log.CloseFile(); throw; }   // the session log must not collect what follows
+        if (ready.Count == 0) { Log.Error("No benchmarks could be installed."); Log.CloseFile(); return; }
 
         var results = new List<RunResult>();
         using var prep = new SystemPrep();
