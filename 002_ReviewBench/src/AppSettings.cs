@@ -41,7 +41,7 @@ public sealed class AppSettings
     public string ResultsRoot { get; set; } = "";                         // empty = Documents\Review Bench
 
     public bool CheckForUpdates { get; set; } = true;
-    public string UpdateFeedUrl { get; set; } = "https://updates.example/latest.json";
+    public string UpdateFeedUrl { get; set; } = Updater.DefaultFeedUrl;
 
     public bool InstallMissing { get; set; }
     public bool AllowDownloads { get; set; }
@@ -132,7 +132,7 @@ public sealed class AppSettings
         // default. Any other custom address is kept.
         if (string.IsNullOrWhiteSpace(UpdateFeedUrl) ||
             UpdateFeedUrl == "https://legacy-feed.example/releases/latest.json")
-            UpdateFeedUrl = "https://updates.example/latest.json";
+            UpdateFeedUrl = Updater.DefaultFeedUrl;
         // A blank results folder means the default one under Documents.
         if (string.IsNullOrWhiteSpace(ResultsRoot))
             ResultsRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Review Bench");

@@ -24,7 +24,7 @@ public static class Updater
     public static string CurrentVersion => System.Windows.Forms.Application.ProductVersion.Split('+')[0];
 
     /// <summary>The path of the exe that's running right now.</summary>
-    private static string ExePath => Environment.ProcessPath ?? throw new InvalidOperationException("Unknown executable path");
+    private static string ExePath => Application.ExecutablePath;
 
     /// <summary>Delete a previous update's renamed-out executable, once it's no longer in use.</summary>
     public static void CleanUpAfterUpdate()

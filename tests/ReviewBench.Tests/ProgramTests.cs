@@ -36,7 +36,7 @@ public class SettingsTests
         foreach (var benchmark in Benchmark.All) Assert.True(loaded.Benchmarks.ContainsKey(benchmark.Id));
         Assert.Equal(3, loaded.Benchmarks[Utility.PowerDraw].Runs);   // a missing key gets a plain setting
         Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Review Bench"), loaded.ResultsRoot);
-        Assert.Equal("https://updates.example/latest.json", loaded.UpdateFeedUrl);
+        Assert.Equal(Updater.DefaultFeedUrl, loaded.UpdateFeedUrl);
     }
 
     [Fact]
