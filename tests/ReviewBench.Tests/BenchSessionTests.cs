@@ -30,7 +30,7 @@ public class BenchSessionTests
         Directory.CreateDirectory(Cinebench2024Dir);
         File.WriteAllText(Path.Combine(Cinebench2024Dir, "Cinebench.exe"), "");
         try { await job(); }
-        finally { Log.Line -= Add; Directory.Delete(Cinebench2024Dir, recursive: true); }
+        finally { Log.Line -= Add; Directory.Delete(PackageManager.RootDir, recursive: true); }
         return lines;
     }
 
