@@ -593,7 +593,7 @@ public sealed class MainForm : Form
     static TextBox ListField(List<string> values, Action<List<string>> set)
     {
         var t = new TextBox { Multiline = true, Width = 420, Height = 70, ScrollBars = ScrollBars.Vertical, Text = string.Join(", ", values) };
-        t.TextChanged += (_, _) => set(t.Text.Split(new[] { ',', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToList());
+        t.TextChanged += (_, _) => set(t.Text.Split(new[] { ',', '\n', '\r' }, StringSplitOptions.None).Select(s => s.Trim()).Where(s => s.Length > 0).ToList());
         return t;
     }
 }
