@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using ReviewBench.Core;
 using Xunit;
 
@@ -42,12 +41,9 @@ public class PackageManagerTests
     {
         Assert.False(Directory.Exists(PackageManager.RootDir));
         var zip = CinebenchZip();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var root = TestSupport.LoopbackRoot();
         using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Prefixes.Add(root);
         listener.Start();
         var serve = Task.Run(async () =>
         {
@@ -60,7 +56,7 @@ public class PackageManagerTests
         try
         {
             var settings = new AppSettings { InstallMissing = true, AllowDownloads = true, StrictHashes = true };
-            var packages = Manager(settings, Cinebench($"http://127.0.0.1:{port}/cb.zip", (await ShaOf(zip)).ToUpperInvariant()));
+            var packages = Manager(settings, Cinebench(root + "cb.zip", (await ShaOf(zip)).ToUpperInvariant()));
             var session = new BenchSession(settings, packages, Http, null!, null!, _ => Task.FromResult(true));
             var statuses = new List<string>();
             session.Status += s => { lock (statuses) statuses.Add(s); };

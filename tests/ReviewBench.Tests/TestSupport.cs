@@ -28,6 +28,16 @@ internal static class TestSupport
     public static void ResetMachine() =>
         File.Copy(Path.Combine(AppContext.BaseDirectory, "machine.json"), MachinePath, overwrite: true);
 
+    /// <summary>An http://127.0.0.1:port/ address on a port that is free now, for a test's HttpListener.</summary>
+    public static string LoopbackRoot()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return $"http://127.0.0.1:{port}/";
+    }
+
     public static string NewDir()
     {
         var dir = Path.Combine(Home, Guid.NewGuid().ToString("N"));

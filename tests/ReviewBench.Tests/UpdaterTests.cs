@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using ReviewBench.Core;
 using Xunit;
 
@@ -17,10 +16,7 @@ public class UpdaterTests
 
         public Feeds()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Root = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            Root = TestSupport.LoopbackRoot();
             _listener.Prefixes.Add(Root);
             _listener.Start();
             _ = Task.Run(async () =>
