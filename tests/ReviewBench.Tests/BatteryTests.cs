@@ -6,10 +6,10 @@ namespace ReviewBench.Tests;
 
 public class BatteryTests
 {
-    private static string Sample(double elapsed, double percent, double wh, bool onAc = false) =>
+    internal static string Sample(double elapsed, double percent, double wh, bool onAc = false) =>
         BatteryLog.FormatSample(new BatterySample(DateTimeOffset.Now, elapsed, percent, wh, 56, null, onAc));
 
-    private static string WriteLog(string dir, params string[] lines)
+    internal static string WriteLog(string dir, params string[] lines)
     {
         File.WriteAllLines(Path.Combine(dir, BatteryTest.LogFileName),
             [BatteryLog.Header, "# workload: web, brightness: 50%, power mode: Balanced", .. lines]);
@@ -26,19 +26,16 @@ public class BatteryTests
         var test = new BatteryTest(settings, q => { asked.Add(q); return Task.FromResult(true); });
         // Started from a window's event on its UI thread, as MainForm does.
         Exception? error = null;
-        var ui = new Thread(() =>
+        var ended = TestSupport.RunWindow(() =>
         {
-            using var host = new Form();
+            var host = new Form();
             host.Shown += async (_, _) =>
             {
                 try { await test.RunAsync(CancellationToken.None); } catch (Exception e) { error = e; }
                 host.Close();
             };
-            Application.Run(host);
-        }) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        var ended = ui.Join(TimeSpan.FromSeconds(60));
+            return host;
+        });
         TestSupport.ResetMachine();
         Assert.True(ended);
         Assert.Null(error);

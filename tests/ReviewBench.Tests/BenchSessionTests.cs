@@ -50,6 +50,30 @@ public class BenchSessionTests
     }
 
     [Fact]
+    public async Task Stop_while_cooling_down_between_runs_ends_cancelled_with_the_summary_written_and_the_log_closed()
+    {
+        var settings = Quick(Utility.Cinebench2024);
+        settings.Benchmarks[Utility.Cinebench2024].Runs = 2;
+        settings.CooldownSeconds = 60;
+        var session = Session(settings);
+        using var stop = new CancellationTokenSource();
+        session.Status += s =>
+        {
+            if (!s.StartsWith("Cooling down")) return;
+            File.Delete(Path.Combine(session.ResultsDir!, "summary.md"));   // run 1's copy; the stop must write its own
+            stop.Cancel();   // what the Stop button does
+        };
+        await Logged(() => Assert.ThrowsAnyAsync<OperationCanceledException>(() => session.RunAsync(stop.Token)));
+        Log.Info("a later job");
+
+        var log = File.ReadAllText(Path.Combine(session.ResultsDir!, "session.log"));
+        Assert.Contains("Cinebench 2024 run 1 failed", log);
+        Assert.DoesNotContain("run 2 of 2", log);
+        Assert.DoesNotContain("a later job", log);
+        Assert.Contains("## System", File.ReadAllText(Path.Combine(session.ResultsDir!, "summary.md")));
+    }
+
+    [Fact]
     public async Task A_run_with_nothing_installable_closes_its_session_log()
     {
         var session = Session(Quick(Utility.SevenZip));

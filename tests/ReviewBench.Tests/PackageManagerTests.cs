@@ -96,7 +96,9 @@ public class PackageManagerTests
             var package = packages.PackageFor("cinebench2024")!;
             await packages.InstallAsync(package, await packages.AcquireAsync(package, new Progress<double>(), CancellationToken.None), CancellationToken.None);
 
-            var found = Uninstaller.Discover();
+            // Only what this test made: the machine may hold its own Geekbench or 7-Zip uninstall entries.
+            static bool Ours(RemovableItem i) => i.Id is "cinebench2024" or "downloads";
+            var found = Uninstaller.Discover().Where(Ours).ToList();
             Assert.Equal(new[] { "cinebench2024", "downloads" }, found.Select(i => i.Id));
             Assert.All(found, i => Assert.True(i.InstalledByReviewBench));
             foreach (var item in found) await item.RemoveAsync(CancellationToken.None);
@@ -104,7 +106,7 @@ public class PackageManagerTests
 
             Assert.False(Directory.Exists(PackageManager.RootDir));
             Assert.Null(new CinebenchBenchmark(2024).Locate());
-            Assert.Empty(Uninstaller.Discover());
+            Assert.DoesNotContain(Uninstaller.Discover(), Ours);
         }
         finally
         {

@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using ReviewBench.Core;
 using Xunit;
 
@@ -47,6 +48,42 @@ public class SettingsTests
         Assert.Equal("GB6-PRO-KEY", AppSettings.Unprotect(cipher));
         Assert.Equal("", AppSettings.Unprotect("not base64!"));
         Assert.Equal("", AppSettings.Unprotect(Convert.ToBase64String([1, 2, 3, 4])));
+    }
+}
+
+public class StartTests
+{
+    [Fact]
+    public void The_main_window_opens_and_summarizes_a_battery_test_the_machine_died_in()
+    {
+        var root = TestSupport.NewDir();
+        var died = Directory.CreateDirectory(Path.Combine(root, "battery")).FullName;
+        var summary = BatteryTests.WriteLog(died, BatteryTests.Sample(0, 100, 56), BatteryTests.Sample(600, 90, 50.4));
+        new AppSettings { ResultsRoot = root, CheckForUpdates = false }.Save();
+        var lines = new List<string>();
+        void Add(string line) { lock (lines) lines.Add(line); }
+        Log.Line += Add;
+        Exception? error = null;
+        var shown = false;
+        ThreadExceptionEventHandler failed = (_, e) => error = e.Exception;
+        Application.ThreadException += failed;
+        // Built and run as Program.Main does; the window closes once its start-up has run.
+        var ended = TestSupport.RunWindow(() =>
+        {
+            var form = new MainForm();
+            form.Shown += (_, _) => { shown = true; form.Close(); };
+            return form;
+        });
+        Application.ThreadException -= failed;
+        Log.Line -= Add;
+        File.Delete(Path.Combine(AppSettings.DataDir, "settings.json"));
+
+        Assert.True(ended);
+        Assert.Null(error);
+        Assert.True(shown);
+        Assert.Contains("- Ended: battery ran out", File.ReadAllText(summary));
+        Assert.Contains(lines, l => l.Contains("Summarized a battery test that ended in a shutdown: " + died));
+        Assert.Contains(lines, l => l.Contains("Ready. Review Bench"));
     }
 }
 

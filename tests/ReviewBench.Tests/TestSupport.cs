@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -36,6 +38,36 @@ internal static class TestSupport
         var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         return $"http://127.0.0.1:{port}/";
+    }
+
+    private static readonly BlockingCollection<Action> UiWork = [];
+    private static readonly Lazy<Thread> UiThread = new(() =>
+    {
+        var thread = new Thread(() => { foreach (var work in UiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
+    });
+
+    /// <summary>
+    /// Runs a window's whole life (create it, then <see cref="Application.Run(Form)"/>) on the one UI thread the tests share,
+    /// as the program has one: Mono's WinForms resumes every await made on a UI thread on the first thread that made a control.
+    /// False when it has not ended within a minute; what the window's creation or run throws is rethrown here.
+    /// </summary>
+    public static bool RunWindow(Func<Form> create)
+    {
+        var ended = new ManualResetEventSlim();
+        Exception? error = null;
+        _ = UiThread.Value;
+        UiWork.Add(() =>
+        {
+            try { using var form = create(); Application.Run(form); }
+            catch (Exception e) { error = e; }
+            finally { ended.Set(); }
+        });
+        var done = ended.Wait(TimeSpan.FromSeconds(60));
+        if (error is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+        return done;
     }
 
     public static string NewDir()
