@@ -123,11 +123,11 @@ public sealed class AppSettings
 
     AppSettings Normalize()
     {
-        // Adds each benchmark key missing from the loaded dictionary with a plain
-        // BenchmarkSetting. For example, a file lacking the power draw entry gets Runs 3 rather
-        // than the built-in 1. Existing entries are never overwritten.
-        foreach (var key in new AppSettings().Benchmarks.Keys)
-            Benchmarks.TryAdd(key, new BenchmarkSetting());
+        // Adds each benchmark key missing from the loaded dictionary with its built-in default.
+        // For example, a file lacking the power draw entry gets Runs 1. Existing entries are
+        // never overwritten.
+        foreach (var entry in new AppSettings().Benchmarks)
+            Benchmarks.TryAdd(entry.Key, entry.Value);
         // A blank feed address, or one particular other feed value, is replaced by the current
         // default. Any other custom address is kept.
         if (string.IsNullOrWhiteSpace(UpdateFeedUrl) ||

@@ -59,14 +59,18 @@ public sealed class BatteryTest(AppSettings settings, Func<string, Task<bool>> c
         ResultsDir = BenchSession.NewResultsDir(settings, model + "_battery");
         Directory.CreateDirectory(ResultsDir);
         Log.OpenFile(Path.Combine(ResultsDir, "session.log"));
-        await File.WriteAllTextAsync(Path.Combine(ResultsDir, "system.json"),
-            JsonSerializer.Serialize(info, Core.Manifest.JsonOptions), ct);
+        try
+        {
+            await File.WriteAllTextAsync(Path.Combine(ResultsDir, "system.json"),
+                JsonSerializer.Serialize(info, Core.Manifest.JsonOptions), ct);
 
-        await File.WriteAllTextAsync(Path.Combine(ResultsDir, "settings.json"), JsonSerializer.Serialize(
-            new { settings.BatteryWorkload, settings.BatteryPageSeconds, settings.BatteryVideoPath,
-                settings.BatterySetBrightness, settings.BatteryBrightnessPercent, settings.BatteryPowerMode,
-                settings.BatteryStopPercent, settings.BatteryIntervalSeconds,
-                settings.BatteryDisableBatterySaver, settings.BatteryQuietSystem }, Core.Manifest.JsonOptions), ct);
+            await File.WriteAllTextAsync(Path.Combine(ResultsDir, "settings.json"), JsonSerializer.Serialize(
+                new { settings.BatteryWorkload, settings.BatteryPageSeconds, settings.BatteryVideoPath,
+                    settings.BatterySetBrightness, settings.BatteryBrightnessPercent, settings.BatteryPowerMode,
+                    settings.BatteryStopPercent, settings.BatteryIntervalSeconds,
+                    settings.BatteryDisableBatterySaver, settings.BatteryQuietSystem }, Core.Manifest.JsonOptions), ct);
+        }
+        catch { Log.CloseFile(); throw; }   // the session log must not collect what follows
 
         using var prep = new SystemPrep();
         WorkloadForm? form = null;

@@ -72,8 +72,12 @@ public sealed class BenchSession(
         Log.OpenFile(Path.Combine(ResultsDir, "session.log"));
         Log.Info($"Results folder: {ResultsDir}");
 
-        await File.WriteAllTextAsync(Path.Combine(ResultsDir, "system.json"),
-            JsonSerializer.Serialize(info, Manifest.JsonOptions), ct);
+        try
+        {
+            await File.WriteAllTextAsync(Path.Combine(ResultsDir, "system.json"),
+                JsonSerializer.Serialize(info, Manifest.JsonOptions), ct);
+        }
+        catch { Log.CloseFile(); throw; }   // the session log must not collect what follows
 
         var enabled = Benchmark.All.Where(b => Settings.Benchmarks[b.Id].Enabled).ToList();
         foreach (var benchmark in enabled.ToList())

@@ -26,7 +26,8 @@ public static class Display
         try
         {
             using var searcher = new ManagementObjectSearcher(@"root\wmi", "SELECT * FROM WmiMonitorBrightnessMethods");
-            foreach (ManagementObject monitor in searcher.Get())
+            using var monitors = searcher.Get();
+            foreach (ManagementObject monitor in monitors)
                 using (monitor)
                 {
                     // WmiSetBrightness takes a timeout and a brightness byte. The result is true

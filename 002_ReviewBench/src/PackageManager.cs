@@ -15,7 +15,7 @@ public sealed class PackageManager(Manifest manifest, AppSettings settings, Http
     /// <summary>"x64" or "arm64", from the operating system's architecture.</summary>
     public static string Arch { get; } = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "arm64" : "x64";
 
-    /// <summary>Review Bench's folder for what it installs; removed by Uninstaller.CleanUpRoot once only the record is left.</summary>
+    /// <summary>Review Bench's folder for what it installs; removed by Uninstaller.CleanUpRoot once only a record naming nothing is left.</summary>
     public static string RootDir { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ReviewBench Tools");
     public static string ToolsDir => Path.Combine(RootDir, "Tools");

@@ -69,7 +69,7 @@ public static class PseudoConsole
         int hr = CreatePseudoConsole(new Coord { X = 250, Y = 60 }, inputRead, outputWrite, 0, out nint hpc);
         inputRead.Dispose();
         outputWrite.Dispose();
-        if (hr != 0) throw new Win32Exception(hr, "CreatePseudoConsole failed");
+        if (hr != 0) { inputWrite.Dispose(); outputRead.Dispose(); throw new Win32Exception(hr, "CreatePseudoConsole failed"); }
 
         var output = new StringBuilder();
         // Reads until a read returns 0, which happens once every write end of the output pipe is

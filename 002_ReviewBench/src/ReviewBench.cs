@@ -83,9 +83,9 @@ public static class Uninstaller
             if (Directory.Exists(PackageManager.ToolsDir) && !Directory.EnumerateFileSystemEntries(PackageManager.ToolsDir).Any())
                 Directory.Delete(PackageManager.ToolsDir);
 
-            // The record file that Review Bench writes on install doesn't count, so the root goes once everything else has been
-            // uninstalled. Installing any of the apps again rewrites both.
-            if (Directory.Exists(PackageManager.RootDir)
+            // The record file that Review Bench writes on install doesn't count once it lists nothing, so the root goes once everything
+            // else has been uninstalled; a record still naming an app installed elsewhere keeps it. Installing any of the apps again rewrites both.
+            if (Directory.Exists(PackageManager.RootDir) && ReadRecord().Count == 0
                 && Directory.EnumerateFileSystemEntries(PackageManager.RootDir).All(p => Path.GetFileName(p) == "installed.json"))
             {
                 Directory.Delete(PackageManager.RootDir, recursive: true);

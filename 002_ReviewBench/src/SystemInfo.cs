@@ -78,11 +78,12 @@ public static class SystemInfo
     {
         try
         {
-            // Each result object is disposed after its callback. The listed exception types are
-            // logged and swallowed whether they come from the query or from the callback, so a
-            // failed query just contributes nothing.
+            // Each result object is disposed after its callback, and the collection after the
+            // last. The listed exception types are logged and swallowed whether they come from the
+            // query or from the callback, so a failed query just contributes nothing.
             using var searcher = new ManagementObjectSearcher(scope, wql);
-            foreach (var obj in searcher.Get())
+            using var results = searcher.Get();
+            foreach (var obj in results)
                 using (obj) each(obj);
         }
         catch (Exception ex) when (ex is ManagementException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)

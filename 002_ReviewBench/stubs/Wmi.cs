@@ -16,7 +16,7 @@ public sealed class ManagementObjectSearcher : IDisposable
     /// <summary>The scope (root\cimv2, root\wmi) is not looked at: the file is keyed by class.</summary>
     public ManagementObjectSearcher(string scope, string query) => _query = query;
 
-    public IEnumerable<ManagementBaseObject> Get()
+    public ManagementObjectCollection Get()
     {
         var m = Regex.Match(_query, @"^\s*SELECT\s+(.+?)\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase);
         if (!m.Success) throw new ManagementException("Invalid query");
@@ -36,9 +36,17 @@ public sealed class ManagementObjectSearcher : IDisposable
                     values[p.Key] = MachineFile.AsCim(p.Key, p.Value);
             result.Add(new ManagementObject(className, values));
         }
-        return result;
+        return new(result);
     }
 
+    public void Dispose() { }
+}
+
+/// <summary>The instances one Get() found; disposable, as WMI's own collection is.</summary>
+public sealed class ManagementObjectCollection(List<ManagementBaseObject> items) : IEnumerable<ManagementBaseObject>, IDisposable
+{
+    public IEnumerator<ManagementBaseObject> GetEnumerator() => items.GetEnumerator();
+    Collections.IEnumerator Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     public void Dispose() { }
 }
 

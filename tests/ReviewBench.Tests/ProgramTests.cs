@@ -35,7 +35,7 @@ public class SettingsTests
 
         Assert.False(loaded.Benchmarks["geekbench6"].Enabled);
         foreach (var benchmark in Benchmark.All) Assert.True(loaded.Benchmarks.ContainsKey(benchmark.Id));
-        Assert.Equal(3, loaded.Benchmarks[Utility.PowerDraw].Runs);   // a missing key gets a plain setting
+        Assert.Equal(1, loaded.Benchmarks[Utility.PowerDraw].Runs);   // a missing key gets its built-in default
         Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Review Bench"), loaded.ResultsRoot);
         Assert.Equal(Updater.DefaultFeedUrl, loaded.UpdateFeedUrl);
     }
