@@ -31,8 +31,8 @@ public sealed class ResultPageReader : Form
         Text = "Review Bench: reading Geekbench result";
         ShowInTaskbar = false;
         StartPosition = FormStartPosition.Manual;
-        Location = new System.Drawing.Point(-32000, -32000);
-        Size = new System.Drawing.Size(1280, 900);
+        Location = new Point(-32000, -32000);
+        Size = new Size(1280, 900);
         Controls.Add(_web);
     }
 
@@ -86,9 +86,9 @@ public sealed class ResultPageReader : Form
                     form.StartPosition = FormStartPosition.CenterScreen;
                     // Centres on the primary working area: for a 1920×1040 area and this 1280×900
                     // window, the location is (320, 70).
-                    form.Location = new System.Drawing.Point(
-                        (System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea.Width - form.Width) / 2,
-                        (System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height - form.Height) / 2);
+                    form.Location = new Point(
+                        (Screen.PrimaryScreen!.WorkingArea.Width - form.Width) / 2,
+                        (Screen.PrimaryScreen.WorkingArea.Height - form.Height) / 2);
                     form.TopMost = true;
                     form.Activate();
                 }

@@ -55,8 +55,8 @@ public static class SystemInfo
         var power = SystemInformation.PowerStatus;
         // Any line status other than Online, Unknown included, is reported as Battery;
         // BatteryLifePercent is a 0–1 fraction, so 0.87 shows as 87%.
-        info["Power source"] = power.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Online ? "AC" : "Battery";
-        if (power.BatteryChargeStatus != System.Windows.Forms.BatteryChargeStatus.NoSystemBattery)
+        info["Power source"] = power.PowerLineStatus == PowerLineStatus.Online ? "AC" : "Battery";
+        if (power.BatteryChargeStatus != BatteryChargeStatus.NoSystemBattery)
             info["Battery charge"] = $"{power.BatteryLifePercent * 100:F0}%";
 
         return info;

@@ -157,9 +157,9 @@ public static class Uninstaller
 }
 
 /// <summary>Which installed items to remove.</summary>
-public sealed class UninstallForm : System.Windows.Forms.Form
+public sealed class UninstallForm : Form
 {
-    private readonly System.Windows.Forms.CheckedListBox _list = new() { Dock = System.Windows.Forms.DockStyle.Fill, CheckOnClick = true, IntegralHeight = false };
+    private readonly CheckedListBox _list = new() { Dock = DockStyle.Fill, CheckOnClick = true, IntegralHeight = false };
     private readonly List<RemovableItem> _items;
 
     /// <summary>The ticked rows, in list order.</summary>
@@ -169,26 +169,26 @@ public sealed class UninstallForm : System.Windows.Forms.Form
     {
         _items = items;
         Text = "Uninstall benchmark tools";
-        Size = new System.Drawing.Size(640, 400);
-        StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+        Size = new Size(640, 400);
+        StartPosition = FormStartPosition.CenterParent;
         MinimizeBox = MaximizeBox = false;
 
-        var note = new System.Windows.Forms.Label
+        var note = new Label
         {
-            Dock = System.Windows.Forms.DockStyle.Top, AutoSize = true, Padding = new System.Windows.Forms.Padding(8),
-            MaximumSize = new System.Drawing.Size(600, 0),
+            Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(8),
+            MaximumSize = new Size(600, 0),
             Text = "Choose what to remove. Items Review Bench installed are ticked; anything that was already on this PC is left unticked. Benchmark results in Documents are kept.",
         };
         foreach (var item in items)
             _list.Items.Add($"{item.Name}   {item.Detail}{(item.InstalledByReviewBench ? "" : "   (not installed by Review Bench)")}", item.InstalledByReviewBench);
 
-        var buttons = new System.Windows.Forms.FlowLayoutPanel
+        var buttons = new FlowLayoutPanel
         {
-            Dock = System.Windows.Forms.DockStyle.Bottom, AutoSize = true, FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft, Padding = new System.Windows.Forms.Padding(8),
+            Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8),
         };
-        var okButton = new System.Windows.Forms.Button { Text = "Remove selected", AutoSize = true, DialogResult = System.Windows.Forms.DialogResult.OK };
-        var cancelButton = new System.Windows.Forms.Button { Text = "Cancel", AutoSize = true, DialogResult = System.Windows.Forms.DialogResult.Cancel };
-        buttons.Controls.AddRange(new System.Windows.Forms.Control[] { okButton, cancelButton });
+        var okButton = new Button { Text = "Remove selected", AutoSize = true, DialogResult = DialogResult.OK };
+        var cancelButton = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
+        buttons.Controls.AddRange(new Control[] { okButton, cancelButton });
         AcceptButton = okButton;
         CancelButton = cancelButton;
 

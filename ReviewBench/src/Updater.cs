@@ -21,7 +21,7 @@ public static class Updater
     public const string LegacyFeedUrl = "https://releases.example/releases/latest.json";
 
     /// <summary>The running version, from the file's own version resource.</summary>
-    public static string CurrentVersion => System.Windows.Forms.Application.ProductVersion.Split('+')[0];
+    public static string CurrentVersion => Application.ProductVersion.Split('+')[0];
 
     /// <summary>The path of the exe that's running right now.</summary>
     private static string ExePath => Application.ExecutablePath;
