@@ -244,7 +244,7 @@ public sealed class CinebenchBenchmark(int year) : Benchmark
 
 public sealed class SevenZipBenchmark : Benchmark
 {
-    public override string Id => "7zip";
+    public override string Id => Utility.SevenZip;
     public override string DisplayName => "7-Zip benchmark";
     public override string Description => "Compression and decompression resulting ratings (GIPS).";
     public override TimeSpan Timeout => TimeSpan.FromMinutes(20);

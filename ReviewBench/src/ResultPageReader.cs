@@ -60,19 +60,7 @@ public sealed class ResultPageReader : Form
                 // keeps the first single-core and multi-core values. It returns null until both
                 // are non-zero numbers. ExecuteScriptAsync returns JSON text, which the parser
                 // turns into scores or null.
-                var raw = await form._web.CoreWebView2.ExecuteScriptAsync(
-                    """
-                    (() => {
-                      const out = {};
-                      for (const e of document.querySelectorAll('.score')) {
-                        const label = (e.nextElementSibling?.textContent || '').trim().toLowerCase();
-                        const v = parseInt(e.textContent.trim(), 10);
-                        if (label === 'single-core score' && !out.single) out.single = v;
-                        if (label === 'multi-core score' && !out.multi) out.multi = v;
-                      }
-                      return out.single && out.multi ? out : null;
-                    })()
-                    """);
+                var raw = await form._web.CoreWebView2.ExecuteScriptAsync(GeekbenchParser.BrowserScript);
 
                 var scores = GeekbenchParser.ParseBrowserScriptResult(raw);
                 if (scores is not null)

@@ -45,7 +45,7 @@ public static class Uninstaller
 
         // Removing one of these runs its own uninstaller silently. Matched by display-name prefix rather than
         // rebuilding the product strings, so this stays right when point releases renumber.
-        (string id, string prefix)[] skus = [("geekbench6", "Geekbench 6"), ("geekbench7", "Geekbench 7"), ("7zip", "7-Zip")];
+        (string id, string prefix)[] skus = [(Utility.Geekbench6, "Geekbench 6"), (Utility.Geekbench7, "Geekbench 7"), (Utility.SevenZip, "7-Zip")];
         foreach (var (id, prefix) in skus)
             foreach (var entry in UninstallEntries().Where(e => e.DisplayName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
                 found.Add(new(id, entry.DisplayName, entry.InstallLocation ?? "", ours.Contains(id),
