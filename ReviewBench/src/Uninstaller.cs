@@ -150,8 +150,8 @@ public static class Uninstaller
             return (command.Trim('"'), "");
         }
 
-        var space = command.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-        if (space >= 0) return (command[..(space + 4)], command[(space + 4)..].Trim());
+        var dotExe = command.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        if (dotExe >= 0) return (command[..(dotExe + 4)], command[(dotExe + 4)..].Trim());
         return (command, "");
     }
 }
